@@ -179,9 +179,10 @@ namespace BrivoFen
             string outDir = Path.Combine(Application.StartupPath, "DBF");
             if (!Directory.Exists(outDir)) Directory.CreateDirectory(outDir);
 
-            // The version number is written unchanged as the first byte of the DBF header.
-            byte dbfVersion = (cmbFormat.SelectedIndex == 1) ? (byte)3 : (byte)4;
-            string verStr = (dbfVersion == 3) ? "dBase III" : "dBase IV";
+            // dBase III and dBase IV tables without memo fields both start with version byte 3;
+            // byte 4 would mark the level-7 layout, whose field descriptors are 48 bytes long.
+            byte dbfVersion = 3;
+            string verStr = (cmbFormat.SelectedIndex == 1) ? "dBase III" : "dBase IV";
 
             List<string> files = new List<string>();
             // The paths are copied while still on the UI thread, so the worker never touches the
@@ -327,6 +328,11 @@ namespace BrivoFen
                 // Columns past the header row's length get COLn, for example COL6 for index 5.
                 string rawHead = (i < allRows[0].Count) ? allRows[0][i] : "COL" + (i + 1);
                 string san = SanitizeFieldName(rawHead, i);
+                // A name already taken gets a number in its last characters, so a second
+                // CUSTOMERNA becomes CUSTOMERN2.
+                string baseName = san;
+                for (int n = 2; headers.Contains(san); n++)
+                    san = baseName.Substring(0, Math.Min(baseName.Length, 10 - n.ToString().Length)) + n;
                 headers.Add(san);
                 // Every field starts at width 10, so short columns still get 10 characters.
                 widths[i] = 10;
@@ -403,9 +409,13 @@ namespace BrivoFen
                 bw.Write((int)numRecords);
                 bw.Write(headerLen);
                 bw.Write((short)recordLen);
-                // The 20 zero bytes fill the file header out to exactly 32 bytes, so descriptors
-                // start at offset 32 as headerLen assumes.
-                bw.Write(new byte[20]);
+                // The 20 bytes fill the file header out to exactly 32 bytes, so descriptors start
+                // at offset 32 as headerLen assumes; all are zero but byte 29, the language driver
+                // 0x03 that marks the text as Windows ANSI (code page 1252).
+                Encoding ansi = Encoding.GetEncoding(1252);
+                bw.Write(new byte[17]);
+                bw.Write((byte)0x03);
+                bw.Write(new byte[2]);
 
                 for (int i = 0; i < numFields; i++)
                 {
@@ -413,7 +423,7 @@ namespace BrivoFen
                     // decimal count and 14 zero bytes, 32 in total; names are zero-padded and
                     // never longer than 10 characters.
                     byte[] nameBytes = new byte[11];
-                    byte[] raw = Encoding.ASCII.GetBytes(headers[i]);
+                    byte[] raw = ansi.GetBytes(headers[i]);
                     Array.Copy(raw, nameBytes, Math.Min(10, raw.Length));
                     bw.Write(nameBytes);
                     // Every field is written as type C (character) with zero decimals, whatever
@@ -436,7 +446,7 @@ namespace BrivoFen
                         // Values are truncated or space-padded to exactly the field width, so each
                         // record is exactly recordLen bytes and matches the header.
                         if (val.Length > widths[c]) val = val.Substring(0, widths[c]);
-                        bw.Write(Encoding.ASCII.GetBytes(val.PadRight(widths[c], ' ')));
+                        bw.Write(ansi.GetBytes(val.PadRight(widths[c], ' ')));
                     }
                 }
                 // 0x1A is the end-of-file marker that follows the last record.

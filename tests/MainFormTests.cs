@@ -30,17 +30,18 @@ namespace BrivoFen.Tests
                 "<row r=\"1\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"s\"><v>1</v></c><c r=\"C1\" t=\"s\"><v>2</v></c></row>" +
                 "<row r=\"2\"><c r=\"A2\" t=\"s\"><v>3</v></c><c r=\"B2\"><v>12.5</v></c><c r=\"D2\" t=\"inlineStr\"><is><t>x</t></is></c></row>" +
                 "<row r=\"3\"><c r=\"A3\" t=\"s\"><v>4</v></c><c r=\"B3\"><v>3</v></c></row>",
-                "Customer Name", "Unit Price ($)", "%", "Alexandra Whitfield", "Bo");
+                "Customer Name", "Customer-Name (2)", "%", "Alexandra Whitfield", "Zoë");
             string dbf = xlsx + ".dbf";
 
             Assert.Equal(2, Convert(xlsx, dbf));
 
             byte[] b = File.ReadAllBytes(dbf);
-            Assert.Equal(4, b[0]);
+            Assert.Equal(3, b[0]);
+            Assert.Equal(3, b[29]);
             Assert.Equal(2, BitConverter.ToInt32(b, 4));
             Assert.Equal(32 + 4 * 32 + 1, BitConverter.ToInt16(b, 8));
             Assert.Equal(1 + 19 + 10 + 10 + 10, BitConverter.ToInt16(b, 10));
-            string[] names = { "CUSTOMERNA", "UNITPRICE", "FIELD3", "COL4" };
+            string[] names = { "CUSTOMERNA", "CUSTOMERN2", "FIELD3", "COL4" };
             int[] widths = { 19, 10, 10, 10 };
             for (int i = 0; i < 4; i++)
             {
@@ -49,8 +50,8 @@ namespace BrivoFen.Tests
                 Assert.Equal(widths[i], b[32 + 32 * i + 16]);
             }
             Assert.Equal(0x0D, b[160]);
-            Assert.Equal(" Alexandra Whitfield12.5                x         " + " Bo                 3                             ",
-                Encoding.ASCII.GetString(b, 161, 100));
+            Assert.Equal(" Alexandra Whitfield12.5                x         " + " Zoë                3                             ",
+                Encoding.GetEncoding(1252).GetString(b, 161, 100));
             Assert.Equal(new byte[] { 0x1A }, b.Skip(261).ToArray());
         }
 
@@ -74,7 +75,7 @@ namespace BrivoFen.Tests
             Assert.Equal("Excel sheet is empty.", Assert.ThrowsAny<Exception>(() => Convert(Workbook(""), text + ".dbf")).Message);
         }
 
-        /// <summary>Runs MainForm.ConvertXlsxToDbf for dBase IV on a form built on a fresh profile, so a trial copy.</summary>
+        /// <summary>Runs MainForm.ConvertXlsxToDbf with the version byte StartConversion passes, on a form built on a fresh profile, so a trial copy.</summary>
         static int Convert(string xlsx, string dbf)
         {
             TestProfile.Reset();
@@ -83,7 +84,7 @@ namespace BrivoFen.Tests
                 try
                 {
                     return (int)typeof(MainForm).GetMethod("ConvertXlsxToDbf", BindingFlags.NonPublic | BindingFlags.Instance)
-                        .Invoke(form, new object[] { xlsx, dbf, (byte)4 });
+                        .Invoke(form, new object[] { xlsx, dbf, (byte)3 });
                 }
                 catch (TargetInvocationException e)
                 {
