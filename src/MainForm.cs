@@ -409,10 +409,10 @@ namespace BrivoFen
                 bw.Write((int)numRecords);
                 bw.Write(headerLen);
                 bw.Write((short)recordLen);
+                Encoding ansi = Encoding.GetEncoding(1252);
                 // The 20 bytes fill the file header out to exactly 32 bytes, so descriptors start
                 // at offset 32 as headerLen assumes; all are zero but byte 29, the language driver
                 // 0x03 that marks the text as Windows ANSI (code page 1252).
-                Encoding ansi = Encoding.GetEncoding(1252);
                 bw.Write(new byte[17]);
                 bw.Write((byte)0x03);
                 bw.Write(new byte[2]);
