@@ -90,8 +90,8 @@ namespace BrivoFen
             cmbFormat = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 9.2f), Location = new Point(165, 255), Size = new Size(335, 25) };
             cmbFormat.Items.Add("dBase IV (Standard / Visual FoxPro)");
             cmbFormat.Items.Add("dBase III (FoxBASE+ / Old FoxPro)");
-            // Index 0 maps to version byte 4 in StartConversion; any other index except 1 would
-            // also produce version 4.
+            // StartConversion names index 1 dBase III and any other index dBase IV in the log;
+            // both write version byte 3.
             cmbFormat.SelectedIndex = 0;
             Controls.AddRange(new Control[] { lblFormatHdr, cmbFormat });
 
