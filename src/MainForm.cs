@@ -122,11 +122,11 @@ namespace BrivoFen
 
         private void RefreshLicenseUI()
         {
-            string s;
+            string statusText;
             // Also overwrites isPaid through the out parameter, so this call is the only place the
             // paid state is refreshed.
-            bool ok = LicenseManager.CheckAccess(out s, out isPaid);
-            lblLicenseStatus.Text = s;
+            bool ok = LicenseManager.CheckAccess(out statusText, out isPaid);
+            lblLicenseStatus.Text = statusText;
             lblLicenseStatus.ForeColor = ok ? Color.FromArgb(40, 140, 60) : Color.FromArgb(190, 30, 30);
             btnAdd.Enabled = ok;
             btnClear.Enabled = ok;
@@ -279,11 +279,11 @@ namespace BrivoFen
                     List<string> curRow = new List<string>();
                     foreach (XmlNode cell in rowNode.ChildNodes)
                     {
-                        string ref_ = cell.Attributes["r"] != null ? cell.Attributes["r"].Value : "";
+                        string cellRef = cell.Attributes["r"] != null ? cell.Attributes["r"].Value : "";
                         // The cell reference fixes the column, and the row list is padded with
                         // empty strings, so a row holding only C and E yields five entries with
                         // blanks at A, B and D.
-                        int colIdx = GetColIndex(ref_);
+                        int colIdx = GetColIndex(cellRef);
                         while (curRow.Count <= colIdx) curRow.Add("");
 
                         string type = cell.Attributes["t"] != null ? cell.Attributes["t"].Value : "";
