@@ -406,7 +406,7 @@ namespace BrivoFen
                 bw.Write((byte)(DateTime.Now.Year - 1900));
                 bw.Write((byte)DateTime.Now.Month);
                 bw.Write((byte)DateTime.Now.Day);
-                bw.Write((int)numRecords);
+                bw.Write(numRecords);
                 bw.Write(headerLen);
                 bw.Write((short)recordLen);
                 Encoding ansi = Encoding.GetEncoding(1252);
@@ -429,7 +429,7 @@ namespace BrivoFen
                     // Every field is written as type C (character) with zero decimals, whatever
                     // the cell values are.
                     bw.Write((byte)'C');
-                    bw.Write((int)0);
+                    bw.Write(0);
                     bw.Write((byte)widths[i]);
                     bw.Write((byte)0);
                     bw.Write(new byte[14]);
